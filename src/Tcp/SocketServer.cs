@@ -122,6 +122,7 @@ namespace SocketEx.Tcp
                 }
                 ListenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 ListenSocket.Bind(IPE);
+                Port = ((IPEndPoint)ListenSocket.LocalEndPoint).Port;
                 // The OS may lower this backlog.
                 ListenSocket.Listen(10000);
                 // Only one accept thread runs. It reads ListenSocket on every loop, so it also

@@ -95,6 +95,9 @@ namespace SocketEx.Udp
                     // Receive overwrites this with the sender's address and port.
                     var endPoint = new IPEndPoint(IPAddress.Any, 0);
                     var buf = client.Receive(ref endPoint);
+                    // Closing or reopening can wake Receive with an empty result; that ends the
+                    // thread without raising Receive.
+                    if (_closing || generation != _generation) return;
                     // Handlers run on the receive thread, and a slow handler delays the next
                     // datagram. A handler exception falls into the general catch, which pauses 100
                     // ms and keeps receiving.
@@ -102,8 +105,8 @@ namespace SocketEx.Udp
                 }
                 catch (ObjectDisposedException)
                 {
-                    // Close from CloseUdp disposes the client, which unblocks Receive and ends the
-                    // thread here.
+                    // A Receive on a client that CloseUdp has already disposed throws, which ends
+                    // the thread here.
                     return;
                 }
                 catch (SocketException)
