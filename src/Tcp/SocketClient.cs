@@ -481,11 +481,11 @@ namespace SocketEx.Tcp
         /// <param name="data">数据</param>
         public bool Send(byte[] data)
         {
-            // Empty data and a disposed client return true without sending. False means the link
-            // is down or the send failed.
+            // Empty data returns true without sending. False means the client is closed, the
+            // link is down or the send failed.
             if (data == null || data.Length == 0)
                 return true;
-            if (IsDispose) return true;
+            if (IsDispose) return false;
             // The lock keeps messages from concurrent callers from interleaving. It is also held
             // by SendWaitReturn for its whole wait.
             lock (sendLock)

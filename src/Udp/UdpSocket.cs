@@ -84,7 +84,13 @@ namespace SocketEx.Udp
         protected virtual void OnReceiv()
         {
             // 先快照代次, 本循环期间若 Open/Close 让代次变化则立即退出
-            var generation = _generation;
+            // 快照在锁内进行, 且仅限最新 OpenUdp 启动的线程, 否则迟启动的旧线程会取到新代次
+            int generation;
+            lock (_openLock)
+            {
+                if (!ReferenceEquals(Thread.CurrentThread, _receiveThread)) return;
+                generation = _generation;
+            }
             // The loop ends on CloseUdp (_closing) or on a later OpenUdp (generation changed).
             while (!_closing && generation == _generation)
             {

@@ -111,6 +111,8 @@ public class SocketClientTests
         {
             host.Server.Close();
             Assert.Equal(SocketState.Abnormal, Wait.Take(other.States));
+            // 连接已断开，发送失败而不是假装成功
+            Assert.False(other.Client.Send(new byte[] { 1 }));
         }
     }
 
