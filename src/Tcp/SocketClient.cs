@@ -754,19 +754,16 @@ namespace SocketEx.Tcp
             if (!ReferenceEquals(asyncresult.AsyncState, Socket)) return;
             try
             {
-                try
+                IsConnectionSuccessful = false;
+                if (asyncresult.AsyncState is Socket socket)
                 {
-                    IsConnectionSuccessful = false;
-                    if (asyncresult.AsyncState is Socket socket)
-                    {
-                        socket.EndConnect(asyncresult);
-                        IsConnectionSuccessful = true;
-                    }
+                    socket.EndConnect(asyncresult);
+                    IsConnectionSuccessful = true;
                 }
-                catch
-                {
-                    IsConnectionSuccessful = false;
-                }
+            }
+            catch
+            {
+                IsConnectionSuccessful = false;
             }
             finally
             {
